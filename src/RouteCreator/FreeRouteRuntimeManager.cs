@@ -31,7 +31,7 @@ namespace RouteCreator {
         }
 
         public List<FreeRouteController> _freeRoutesList = new List<FreeRouteController>();
-        public OrderedDictionary<string, FreeRouteController> _freeRoutes = new OrderedDictionary<string, FreeRouteController>(); //storage of created routes
+        public CommonGenius.Collections.OrderedDictionary<string, FreeRouteController> _freeRoutes = new CommonGenius.Collections.OrderedDictionary<string, FreeRouteController>(); //storage of created routes
 
         public Dictionary<string, TMFreeRouteData> _initSettings; //Settings for each route when initializing the runtime manager
         
@@ -109,7 +109,7 @@ namespace RouteCreator {
             disabledEntitiesPool = new GameObject("FreeRouteEntityPool");
             disabledEntitiesPool.transform.position = new Vector3(5000, 5000, 5000);
             disabledEntitiesPool.SetActive(false);
-            
+            CreateSavedRoutes();
         }
         public void AddToDisabledEntitiesPool(Transform transf) {
             disabledEntitiesPool.transform.AddChildAndResetItsLocalPositionAndRotation(transf);

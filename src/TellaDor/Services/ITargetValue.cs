@@ -1,0 +1,8 @@
+namespace TellaDor.Services
+{
+	public interface ITargetValue
+	{
+		float MinValue { get; }
+		float MaxValue { get; }
+	}
+}
