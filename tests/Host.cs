@@ -75,8 +75,8 @@ namespace Tests {
             return manager;
         }
 
-        public static FreeRouteRuntimeManager Play(Action<FreeRouteController> edit = null) {
-            var manager = Simulate(edit, new Vector3(-10, 0, 0));
+        public static FreeRouteRuntimeManager Play(Action<FreeRouteController> edit = null, params Vector3[] points) {
+            var manager = Simulate(edit, new Vector3(-10, 0, 0), points);
             manager.Enable(Name, true);
             manager.PlayRoute(Name);
             return manager;

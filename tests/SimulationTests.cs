@@ -56,13 +56,15 @@ namespace Tests {
         }
 
         [Fact]
-        public void TheCurrentNodeFollowsTheEntityAlongThePath() {
-            var manager = Play();
+        public void TheEntityLooksAheadAlongThePathAndItsCurrentNodeFollowsIt() {
+            var manager = Play(null, new Vector3(0, 0, 0), new Vector3(0, 0, 50), new Vector3(50, 0, 100));
             var route = manager._freeRoutes[Name];
             Run(4);
             Assert.Equal(0, route.CurrentNode);
+            Assert.True(route._character.transform.forward.z > 0.95f);
             Run(2.5f);
             Assert.Equal(1, route.CurrentNode);
+            Assert.True(route._character.transform.forward.x > 0.3f);
         }
 
         [Fact]
