@@ -210,6 +210,11 @@ namespace Tests {
             Assert.Equal(-2.25f, manager.GetOvertakeDistance(Name), 2);
             Car.Model3D.transform.position = new Vector3(0, 0, -10);
             Assert.Equal(17.75f, manager.GetOvertakeDistance(Name), 2);
+
+            // A car straight ahead at 20 m, the angle to it past the last perimeter angle: from the front to its back.
+            manager = Simulate(null, Vector3.zero, new Vector3(0, 0, 20), new Vector3(0, 0, 60));
+            manager.Enable(Name, true);
+            Assert.Equal(15.5f, manager.GetDistanceToUserVehicle(Name), 1);
         }
 
         [Fact]
@@ -220,6 +225,8 @@ namespace Tests {
             var received = new List<FreeRouteArrowNetMessage>();
             secondPlayer.RegisterHandler(NetMessageType.FREEROUTEARROW_INITSETTINGS_RESPONSE,
                 message => received.Add(message.ReadMessage<FreeRouteArrowNetMessage>()));
+            new NetworkClient().Connect();
+            NetworkServer.connections[1] = null; // A client that has gone leaves its slot empty.
             secondPlayer.Connect();
             manager.SetChasedGizmosActive(Name, true);
 

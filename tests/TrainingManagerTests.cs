@@ -92,6 +92,12 @@ namespace Tests {
             Assert.False(nodes[1].IsPasiveNode);
             Assert.Equal(new[] {0, 1}, nodes.Select(node => node.Id));
             Assert.Equal($"tmFreeRouteNode_1_fromRoute_{route.routeData.id}", nodes[1].name);
+
+            // The last node, active, has none after it to hand the state on to.
+            route.DeleteNode(nodes[1]);
+            Assert.Equal(new[] {0}, nodes.Select(node => node.Id));
+            route.DeleteNode(nodes[0]);
+            Assert.Empty(nodes);
         }
 
         [Fact]

@@ -641,11 +641,11 @@ namespace RouteCreator {
         }
 
         public void DeleteNode(FreeRouteNode node) {
-            if (node.IsTheFirst()) {
+            if (node.IsTheFirst() && routeData.nodes.NodeCount > 1) {
                 routeData.nodes.Find(nodeElement => nodeElement.Id == 1).IsPasiveNode = false;
             }
 
-            if (!node.IsPasiveNode) {
+            if (!node.IsPasiveNode && node.Id + 1 < routeData.nodes.NodeCount) {
                 routeData.nodes[node.Id + 1].IsPasiveNode = false;
             }
 

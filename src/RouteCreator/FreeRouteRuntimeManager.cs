@@ -559,7 +559,7 @@ namespace RouteCreator {
 
             float minimumAngle = 0f;
             try {
-                minimumAngle = pointAngles.First(angle => angle >= currentAngle);
+                minimumAngle = pointAngles.FirstOrDefault(angle => angle >= currentAngle, pointAngles.Last());
             } catch (Exception e) {
                 Debug.LogError(currentAngle.ToString());
                 Debug.LogError(string.Format("Error finding angle: \n {0}", e));

@@ -60,17 +60,18 @@ namespace RouteCreator {
             Container.BindInstance(settings);
             Container.Bind<SimulatorModes.ISimulatorModes>().FromInstance(new SimulatorModes(mode));
             Container.Bind<IGameObjectCreationService>().FromInstance(creationService);
-            Container.Bind<ICoroutineService>().To<CoroutineService>().AsSingle();
+            Container.Bind<ICoroutineService>().To<CoroutineService>().FromNewComponentOnNewGameObject().AsSingle();
             Container.Bind<INetworkMessageService>().To<NetworkMessageService>().AsSingle();
             Container.Bind<IVehicleService>().To<VehicleService>().AsSingle();
             Container.BindInstance(new ArrowAnimationSettings());
-            Container.BindFactory<Vector3, int, int, FreeRouteNode, FreeRouteNode.Factory>();
-            Container.BindFactory<FreeRouteLineRenderer, FreeRouteLineRenderer.FreeRouteLineRendererFactory>();
+            Container.BindFactory<Vector3, int, int, FreeRouteNode, FreeRouteNode.Factory>().FromNewComponentOnNewGameObject();
+            Container.BindFactory<FreeRouteLineRenderer, FreeRouteLineRenderer.FreeRouteLineRendererFactory>()
+                .FromNewComponentOnNewGameObject();
             if (mode == SimulatorModes.Mode.TrainingManager) {
-                Container.Bind<TrainingManagerEditorFreeRouteManager>().AsSingle();
+                Container.Bind<TrainingManagerEditorFreeRouteManager>().FromNewComponentOnNewGameObject().AsSingle();
             }
             else {
-                Container.Bind<FreeRouteRuntimeManager>().AsSingle();
+                Container.Bind<FreeRouteRuntimeManager>().FromNewComponentOnNewGameObject().AsSingle();
             }
         }
 

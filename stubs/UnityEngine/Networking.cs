@@ -1,5 +1,6 @@
 // Stand-in for Unity's UNET (UnityEngine.Networking) in one process: no sockets, messages pass as objects.
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine.Networking {
     public struct NetworkInstanceId {
@@ -66,6 +67,7 @@ namespace UnityEngine.Networking {
             new NetworkMessage {msgType = msgType, conn = _toServer, message = msg});
     }
 
+    // A client that has gone leaves an empty slot in connections.
     public static class NetworkServer {
         public static readonly List<NetworkConnection> connections = new List<NetworkConnection>();
         internal static readonly Dictionary<short, NetworkMessageDelegate> handlers = new Dictionary<short, NetworkMessageDelegate>();
@@ -86,7 +88,7 @@ namespace UnityEngine.Networking {
         public static NetworkManager singleton;
 
         // The connected clients, the host's own included.
-        public int numPlayers => NetworkServer.connections.Count;
+        public int numPlayers => NetworkServer.connections.Count(connection => connection != null);
 
         private void Awake() {
             singleton = this;

@@ -21,6 +21,7 @@ namespace Zenject {
 
     public class DiContainer {
         internal readonly Dictionary<Type, Func<object>> _providers = new Dictionary<Type, Func<object>>();
+        internal readonly HashSet<Type> _onNewGameObject = new HashSet<Type>();
 
         public DiContainer() {
             _providers[typeof(DiContainer)] = () => this;
@@ -29,10 +30,16 @@ namespace Zenject {
         public BindingBuilder Bind<TContract>() => new BindingBuilder(this, typeof(TContract));
         public void BindInstance<TContract>(TContract instance) => Bind<TContract>().FromInstance(instance);
 
-        public void BindFactory<TValue, TFactory>() where TFactory : PlaceholderFactory<TValue> => Bind<TFactory>().AsSingle();
+        public BindingBuilder BindFactory<TValue, TFactory>() where TFactory : PlaceholderFactory<TValue> => BindFactory(typeof(TValue), typeof(TFactory));
 
-        public void BindFactory<TParam1, TParam2, TParam3, TValue, TFactory>()
-            where TFactory : PlaceholderFactory<TParam1, TParam2, TParam3, TValue> => Bind<TFactory>().AsSingle();
+        public BindingBuilder BindFactory<TParam1, TParam2, TParam3, TValue, TFactory>()
+            where TFactory : PlaceholderFactory<TParam1, TParam2, TParam3, TValue> => BindFactory(typeof(TValue), typeof(TFactory));
+
+        // The factory is single; the builder returned is for what it makes.
+        private BindingBuilder BindFactory(Type value, Type factory) {
+            new BindingBuilder(this, factory).AsSingle();
+            return new BindingBuilder(this, value);
+        }
 
         public T Resolve<T>() => (T) Resolve(typeof(T), false);
 
@@ -44,13 +51,13 @@ namespace Zenject {
             return optional ? null : throw new InvalidOperationException($"Unable to resolve {type}");
         }
 
-        // A component type gets a new GameObject of its own.
+        // A component is not made with new: only where its binding asks for a new GameObject of its own.
         public T Instantiate<T>(params object[] extraArgs) => (T) Instantiate(typeof(T), extraArgs);
 
         internal object Instantiate(Type type, object[] extraArgs) {
-            var instance = typeof(Component).IsAssignableFrom(type)
-                ? new GameObject(type.Name).AddComponent(type)
-                : Activator.CreateInstance(type);
+            var instance = !typeof(Component).IsAssignableFrom(type) ? Activator.CreateInstance(type)
+                : _onNewGameObject.Contains(type) ? new GameObject(type.Name).AddComponent(type)
+                : throw new InvalidOperationException($"Unable to make the component {type} with new");
             Inject(instance, extraArgs);
             return instance;
         }
@@ -116,6 +123,11 @@ namespace Zenject {
 
         public BindingBuilder To<TConcrete>() {
             _concrete = typeof(TConcrete);
+            return this;
+        }
+
+        public BindingBuilder FromNewComponentOnNewGameObject() {
+            _container._onNewGameObject.Add(_concrete);
             return this;
         }
 

@@ -21,12 +21,12 @@ namespace TellaDor.Services
 			NetworkServer.RegisterHandler(msgType, handler);
 		}
 
-		// Every client connection but the host's own.
+		// Every client connection but the host's own and the empty slots of clients that have gone.
 		public void ServerSendMessageToOthers(short msgType, MessageBase message)
 		{
 			foreach (var connection in NetworkServer.connections)
 			{
-				if (connection.hostId != -1)
+				if (connection != null && connection.hostId != -1)
 					connection.Send(msgType, message);
 			}
 		}
