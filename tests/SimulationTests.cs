@@ -41,6 +41,7 @@ namespace Tests {
             Run(10);
             Assert.False(manager.IsPlaying(Name));
             Assert.Equal(new Vector3(0, 0, 100), entity.position);
+            Assert.Equal(0, manager.GetEntitySpeed(Name));
 
             manager.ResetRoute(Name);
             Assert.Equal(Vector3.zero, entity.position);
@@ -210,6 +211,9 @@ namespace Tests {
             Assert.Equal(-2.25f, manager.GetOvertakeDistance(Name), 2);
             Car.Model3D.transform.position = new Vector3(0, 0, -10);
             Assert.Equal(17.75f, manager.GetOvertakeDistance(Name), 2);
+            // Changed into a car at run time, behind node 0: the distance is between the perimeter points of the two cars.
+            manager.SetEntity(Name, "FreeRouteCar");
+            Assert.Equal(13.63f, manager.GetDistanceToUserVehicle(Name), 2);
 
             // A car straight ahead at 20 m, the angle to it past the last perimeter angle: from the front to its back.
             manager = Simulate(null, Vector3.zero, new Vector3(0, 0, 20), new Vector3(0, 0, 60));

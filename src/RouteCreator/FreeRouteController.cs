@@ -540,6 +540,7 @@ namespace RouteCreator {
                 }
                 else if (pathPosition > 1) {
                     pathPosition = 1;
+                    _character.speed = Vector3.zero;
                     Stop();
                     if (simMode.IsTrainingManagerMode()) {
                         _frManager.SetRouteLineRendererEnabled(this, true);

@@ -157,6 +157,9 @@ namespace RouteCreator {
 
         public void SetEntity(string routeName, string prefabName) {
             _freeRoutes[routeName].SetEntity(prefabName);
+            if (UserVehicleReady && FrEntitiesReady) {
+                SetVehiclesPerimeter(routeName);
+            }
         }
 
         public float GetInitialSpeed(string routeName) {
