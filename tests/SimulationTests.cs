@@ -232,6 +232,10 @@ namespace Tests {
             new NetworkClient().Connect();
             NetworkServer.connections[1] = null; // A client that has gone leaves its slot empty.
             secondPlayer.Connect();
+            var arrowPrefab = Settings.chaseArrowIndication;
+            Settings.chaseArrowIndication = new GameObject("NotAnArrow");
+            Assert.Contains("prefab: NotAnArrow", Errors(() => manager.SetChasedGizmosActive(Name, true)));
+            Settings.chaseArrowIndication = arrowPrefab;
             manager.SetChasedGizmosActive(Name, true);
 
             var arrow = entity.transform.GetComponentInChildren<UI.Widgets.InGame.ChasedFreeRouteArrow>();

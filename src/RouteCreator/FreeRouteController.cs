@@ -875,7 +875,7 @@ namespace RouteCreator {
                     });
                 }
                 catch (Exception e) {
-                    Debug.LogError("Unable to instantantiate arrow! You probably need to assign asset bundle to prefab: " + chaseArrow.name);
+                    Debug.LogError("Unable to instantantiate arrow! You probably need to assign asset bundle to prefab: " + _settings.chaseArrowIndication.name);
                     Debug.LogError(e);
                 }
             }
