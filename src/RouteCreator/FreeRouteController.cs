@@ -61,7 +61,7 @@ namespace RouteCreator {
         private RaycastHit hit2;
         private float rayLength;
         private float pathLength;
-        private float pathStraightRouteLenght;
+        private float pathStraightRouteLength;
         private bool _nodesInserted;
         private readonly float brakingDecelerationInms2;
         private float _deltaPath;
@@ -243,7 +243,7 @@ namespace RouteCreator {
             }
 
             pathLength = iTween.PathLength(_floorPath);
-            pathStraightRouteLenght = iTween.PathStraightRouteLength(routeData.ControlPath);
+            pathStraightRouteLength = iTween.PathStraightRouteLength(routeData.ControlPath);
             _nodesInserted = routeData.nodes.NodesInserted();
             _routePartialPaths = _nodesInserted
                 ? iTween.PathPartialLengths(routeData.ControlPath, _floorPath)
@@ -763,11 +763,11 @@ namespace RouteCreator {
             }
 
             var nearestPathPointPercentage = iTween.getPathPointPercent(_floorPath, nearestPathPoint);
-            var index = 0f;
+            var percentageSum = 0f;
             var listOfPercentages = new List<float>();
             foreach (var partialPath in _routePartialPercents.ToList()) {
-                index += partialPath;
-                listOfPercentages.Add(index);
+                percentageSum += partialPath;
+                listOfPercentages.Add(percentageSum);
             }
 
             var leftIndex = -1;

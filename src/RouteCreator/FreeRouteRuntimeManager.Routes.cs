@@ -5,7 +5,7 @@ namespace RouteCreator {
     public partial class FreeRouteRuntimeManager {
         [Inject] private DiContainer _container;
         private Vector3[][] _frcharacterPerimeterLocalPoints;
-        private Vector3[] _userVehiclePerimenterLocalPoints;
+        private Vector3[] _userVehiclePerimeterLocalPoints;
 
         // Creates the saved routes with their entities, which wait in the disabled pool until Enable.
         private void CreateSavedRoutes() {

@@ -48,7 +48,7 @@ namespace RouteCreator {
 
         private Transform _userVehicleTransform;
 
-        private float[] _userVehiclePerimenterAngles;
+        private float[] _userVehiclePerimeterAngles;
         private float[][] _frcharacterPerimeterAngles;
 
         private bool _userVehicleReady = false;
@@ -93,10 +93,10 @@ namespace RouteCreator {
         private bool _vehiclesReady = false;
         public Dictionary<NetworkInstanceId, NetworkInstanceId> netIdsSync = new Dictionary<NetworkInstanceId, NetworkInstanceId>();
         private void Start() {
-            int liGroundLayerMask = 1 << LayerMask.NameToLayer(LayerKeys.GROUND);
-            int lsGroundLayerMask = 1 << LayerMask.NameToLayer(LayerKeys.SAND_TERRAIN);
-            int trLayerMask = 1 << LayerMask.NameToLayer(LayerKeys.TERRAIN);
-            groundLayerMask = liGroundLayerMask | lsGroundLayerMask | trLayerMask;
+            int groundOnlyLayerMask = 1 << LayerMask.NameToLayer(LayerKeys.GROUND);
+            int sandTerrainLayerMask = 1 << LayerMask.NameToLayer(LayerKeys.SAND_TERRAIN);
+            int terrainLayerMask = 1 << LayerMask.NameToLayer(LayerKeys.TERRAIN);
+            groundLayerMask = groundOnlyLayerMask | sandTerrainLayerMask | terrainLayerMask;
             _vehicleService.SubscribeVehicleReady(delegate {
                 if (_vehicleService.MainVehicle == null)
                     return;
@@ -226,10 +226,10 @@ namespace RouteCreator {
             _freeRoutes[routeName].routeData.nodes[curr].Backwards = Convert.ToBoolean(backwards);
         }
 
-        public void SetRouteIsForcedSpeed(string routeName, object isFporcedSpeed) {
+        public void SetRouteIsForcedSpeed(string routeName, object isForcedSpeed) {
             int curr = _freeRoutes[routeName].CurrentNode;
             SetNextNodesAsPrevious(routeName, curr);
-            _freeRoutes[routeName].routeData.nodes[curr].ForceVehicleSpeed = Convert.ToBoolean(isFporcedSpeed);
+            _freeRoutes[routeName].routeData.nodes[curr].ForceVehicleSpeed = Convert.ToBoolean(isForcedSpeed);
             if (!_freeRoutes[routeName].IsPlaying) {
                 _freeRoutes[routeName].IsPlaying = true;
             }
@@ -306,9 +306,9 @@ namespace RouteCreator {
         }
 
         public float GetEntityAccel(string routeName) {
-            float curr = (float)Math.Round(_freeRoutes[routeName]._character.accel.magnitude, 1);
+            float accelMagnitude = (float)Math.Round(_freeRoutes[routeName]._character.accel.magnitude, 1);
             float sign = _freeRoutes[routeName]._character.accelSign;
-            return sign * curr;
+            return sign * accelMagnitude;
         }
 
         public float GetEntityBrakeIntensity(string routeName) {
@@ -355,15 +355,15 @@ namespace RouteCreator {
                 }
                 SetVehiclesPerimeter(_freeRoutes[i].routeData.name);
             }
-            Vector3 uvFirtPeriVect = _userVehiclePerimenterLocalPoints[0];
-            Vector3 uvMeshNorthPointUV = _vMeshDescriptor.mainSkinnedMesh.bounds.center + _userVehicleTransform.forward * uvFirtPeriVect.z + _userVehicleTransform.right * uvFirtPeriVect.x;
+            Vector3 uvFirstPeriVect = _userVehiclePerimeterLocalPoints[0];
+            Vector3 uvMeshNorthPointUV = _vMeshDescriptor.mainSkinnedMesh.bounds.center + _userVehicleTransform.forward * uvFirstPeriVect.z + _userVehicleTransform.right * uvFirstPeriVect.x;
             _transfToMeshNorthPointUVDistance = _userVehicleTransform.InverseTransformPoint(uvMeshNorthPointUV).z;
         }
         private void SetVehiclesPerimeter(string routeName) {
             int routeIndex = GetRouteIndex(routeName);
             //set the user vehicle points and angles
-            _userVehiclePerimenterLocalPoints = HorizontalPerimeterPoints(TargetType.uv);
-            _userVehiclePerimenterAngles = HorizontalPerimeterAngles(TargetType.uv);
+            _userVehiclePerimeterLocalPoints = HorizontalPerimeterPoints(TargetType.uv);
+            _userVehiclePerimeterAngles = HorizontalPerimeterAngles(TargetType.uv);
             if (_freeRoutes[GetRouteIndex(routeName)]._character.isVehicle) {
                 _frcharacterPerimeterLocalPoints[routeIndex] = HorizontalPerimeterPoints(TargetType.FrEntity, routeName);
                 _frcharacterPerimeterAngles[routeIndex] = HorizontalPerimeterAngles(TargetType.FrEntity, routeName);
@@ -417,7 +417,7 @@ namespace RouteCreator {
         }
         private float[] HorizontalPerimeterAngles(TargetType targetType, string routeName = null) {
             float[] hPAngles = new float[20];
-            Vector3[] horPoints = targetType == TargetType.uv ? _userVehiclePerimenterLocalPoints : _frcharacterPerimeterLocalPoints[GetRouteIndex(routeName)];
+            Vector3[] horPoints = targetType == TargetType.uv ? _userVehiclePerimeterLocalPoints : _frcharacterPerimeterLocalPoints[GetRouteIndex(routeName)];
             Vector3 point0;
             Vector3 point1;
             float angle = 0f;
@@ -447,14 +447,14 @@ namespace RouteCreator {
                 _averageVehicleHeight = (_vMeshDescriptor.mainSkinnedMesh.bounds.center.y + chGraphicDescPos.y) / 2;
                 Vector3 characterMeshTransformLocalPoint = _freeRoutes[routeIndex]._character.isVehicle ? _frcharacterPerimeterLocalPoints[routeIndex][10] : _freeRoutes[routeIndex]._character.transform.position;
                 Vector3 characterMeshTransformPoint = new Vector3(chGraphicDescPos.x, _averageVehicleHeight, chGraphicDescPos.z) + _freeRoutes[routeIndex]._character.transform.forward * characterMeshTransformLocalPoint.z + _freeRoutes[routeIndex]._character.transform.right * characterMeshTransformLocalPoint.x;
-                Vector3 characrterMeshTransf = _freeRoutes[routeIndex]._character.isVehicle ? characterMeshTransformPoint : _freeRoutes[routeIndex]._character.transform.position;
-                overtakedEvalPos = _userVehicleTransform.InverseTransformPoint(characrterMeshTransf);
+                Vector3 characterMeshTransf = _freeRoutes[routeIndex]._character.isVehicle ? characterMeshTransformPoint : _freeRoutes[routeIndex]._character.transform.position;
+                overtakedEvalPos = _userVehicleTransform.InverseTransformPoint(characterMeshTransf);
             }
             return overtakedEvalPos;
         }
 
 
-        private float GethorizontalAngle(TargetType targetType, string routeName = null) {
+        private float GetHorizontalAngle(TargetType targetType, string routeName = null) {
             if (targetType == TargetType.FrEntity && string.IsNullOrEmpty(routeName)) {
                 Debug.LogError("gethorizontalAngle called without specifying the route name. Need route name to know the character's perimeter points");
                 return 0f;
@@ -486,7 +486,7 @@ namespace RouteCreator {
             return angle;
         }
 
-        private void dpf() {
+        private void InitUserVehicle() {
             if (_vehicleService.MainVehicle == null)
                 return;
             _vMeshDescriptor = _vehicleService.MainVehicle.GetComponentInVehicle<VehicleMeshDescriptor>();
@@ -496,16 +496,16 @@ namespace RouteCreator {
         }
 
         private void drawEntitiesPerimeterPoints() {
-            foreach (var clone in _freeRoutes) {
+            foreach (var route in _freeRoutes) {
                 int pointIndex = 0;
-                int nPointUser = GetNearestPoint(TargetType.uv, clone.Key);
-                int nPointEntity = GetNearestPoint(TargetType.FrEntity, clone.Key);
-                int routeIndex = GetRouteIndex(clone.Value.routeData.name);
+                int nPointUser = GetNearestPoint(TargetType.uv, route.Key);
+                int nPointEntity = GetNearestPoint(TargetType.FrEntity, route.Key);
+                int routeIndex = GetRouteIndex(route.Value.routeData.name);
 
                 Vector3 frEntityBoundCenter = _freeRoutes[routeIndex]._character.isVehicle ? _freeRoutes[routeIndex]._character.graphicsDescriptor.ChasisRenderer.bounds.center : _freeRoutes[routeIndex]._character.transform.position;
-                float frEntityMiddleOfChassisHeight = IsCharacterActive(clone.Value.routeData.name) ? ((_vMainSkinnedMesh.bounds.center.y + frEntityBoundCenter.y) / 2) : _vMainSkinnedMesh.bounds.center.y;
+                float frEntityMiddleOfChassisHeight = IsCharacterActive(route.Value.routeData.name) ? ((_vMainSkinnedMesh.bounds.center.y + frEntityBoundCenter.y) / 2) : _vMainSkinnedMesh.bounds.center.y;
 
-                foreach (Vector3 point in _userVehiclePerimenterLocalPoints) {
+                foreach (Vector3 point in _userVehiclePerimeterLocalPoints) {
                     if (nPointUser != pointIndex) {
                         Gizmos.color = Color.green;
                     }
@@ -516,14 +516,14 @@ namespace RouteCreator {
                     pointIndex++;
                 }
                 pointIndex = 0;
-                foreach (var frcPoint in _frcharacterPerimeterLocalPoints[GetRouteIndex(clone.Key)]) {
+                foreach (var frcPoint in _frcharacterPerimeterLocalPoints[GetRouteIndex(route.Key)]) {
                     if (nPointEntity != pointIndex) {
                         Gizmos.color = Color.green;
                     }
                     else {
                         Gizmos.color = Color.white;
                     }
-                    FreeRouteCharacter activeCharacter = _freeRoutes[GetRouteIndex(clone.Key)]._character;
+                    FreeRouteCharacter activeCharacter = _freeRoutes[GetRouteIndex(route.Key)]._character;
                     Gizmos.DrawSphere(new Vector3(frEntityBoundCenter.x, frEntityMiddleOfChassisHeight, frEntityBoundCenter.z) + activeCharacter.transform.forward * frcPoint.z + activeCharacter.transform.right * frcPoint.x, 0.1f);
                     pointIndex++;
                 }
@@ -533,8 +533,8 @@ namespace RouteCreator {
                 Vector3 frEntityBoundCenter = _freeRoutes[i]._character.isVehicle ? _freeRoutes[i]._character.graphicsDescriptor.ChasisRenderer.bounds.center : _freeRoutes[i]._character.transform.position;
                 Vector3 frEntityMiddleOfChassis = frEntityBoundCenter;
                 Vector3 frEntityAroundMiddle = _freeRoutes[i]._character.isVehicle ? _frcharacterPerimeterLocalPoints[i][10] : _freeRoutes[i]._character.transform.position;
-                Vector3 testPoint_4 = new Vector3(frEntityMiddleOfChassis.x, _averageVehicleHeight, frEntityMiddleOfChassis.z) + _freeRoutes[i]._character.transform.forward * frEntityAroundMiddle.z + _freeRoutes[i]._character.transform.forward * frEntityAroundMiddle.x;
-                Vector3 finalFrEntityPoint = _freeRoutes[i]._character.isVehicle ? testPoint_4 : _freeRoutes[i]._character.transform.position;
+                Vector3 frEntityAroundMiddlePoint = new Vector3(frEntityMiddleOfChassis.x, _averageVehicleHeight, frEntityMiddleOfChassis.z) + _freeRoutes[i]._character.transform.forward * frEntityAroundMiddle.z + _freeRoutes[i]._character.transform.forward * frEntityAroundMiddle.x;
+                Vector3 finalFrEntityPoint = _freeRoutes[i]._character.isVehicle ? frEntityAroundMiddlePoint : _freeRoutes[i]._character.transform.position;
                 Gizmos.color = Color.blue;
                 Gizmos.DrawSphere(finalFrEntityPoint, 0.1f);
             }
@@ -557,8 +557,8 @@ namespace RouteCreator {
             if (!_freeRoutes[GetRouteIndex(routeName)]._character.isVehicle && targetType == TargetType.FrEntity) {
                 return 0;
             }
-            float[] pointAngles = targetType == TargetType.uv ? _userVehiclePerimenterAngles : _frcharacterPerimeterAngles[GetRouteIndex(routeName)];
-            float currentAngle = GethorizontalAngle(targetType, routeName);
+            float[] pointAngles = targetType == TargetType.uv ? _userVehiclePerimeterAngles : _frcharacterPerimeterAngles[GetRouteIndex(routeName)];
+            float currentAngle = GetHorizontalAngle(targetType, routeName);
 
             float minimumAngle = 0f;
             try {
@@ -595,8 +595,8 @@ namespace RouteCreator {
             #region vehicle mesh points
             int nearestPointInUserVehicle = GetNearestPoint(TargetType.uv, routeName);
             _averageVehicleHeight = (_vMainSkinnedMesh.bounds.center.y + chGraphicDescPos.y) / 2;
-            Vector3 userVehIntevPoint = _userVehiclePerimenterLocalPoints[nearestPointInUserVehicle];
-            Vector3 userVehicleNearestPoint = new Vector3(_vMainSkinnedMesh.bounds.center.x, _averageVehicleHeight, _vMainSkinnedMesh.bounds.center.z) + _userVehicleTransform.forward * userVehIntevPoint.z + _userVehicleTransform.right * userVehIntevPoint.x;
+            Vector3 userVehIntervPoint = _userVehiclePerimeterLocalPoints[nearestPointInUserVehicle];
+            Vector3 userVehicleNearestPoint = new Vector3(_vMainSkinnedMesh.bounds.center.x, _averageVehicleHeight, _vMainSkinnedMesh.bounds.center.z) + _userVehicleTransform.forward * userVehIntervPoint.z + _userVehicleTransform.right * userVehIntervPoint.x;
 
             #endregion
             #region entity mesh points
@@ -632,8 +632,8 @@ namespace RouteCreator {
 
         }
         private void OnFrArrowSettingsRequested(NetworkMessage message) {
-            foreach (var possesedCharacter in netIdsSync) {
-                SyncSpecificArrowHierarchyOnSpawn(possesedCharacter.Key, possesedCharacter.Value);
+            foreach (var possessedCharacter in netIdsSync) {
+                SyncSpecificArrowHierarchyOnSpawn(possessedCharacter.Key, possessedCharacter.Value);
             }
         }
 
