@@ -209,7 +209,6 @@ namespace RouteCreator {
 
             var secondTest = _nodesInserted
                              || iTween.PathLength(routeData.ControlPath) == iTween.PathLength(routeData.LineRendererPath);
-            var listPartialSum = _routePartialPaths.ToList().Sum();
 
             var thirdTest = _routePartialPaths.ToList().Sum() == pathLength;
 
@@ -231,7 +230,6 @@ namespace RouteCreator {
 
         public void OnRouteClosed() {
             if (_isRouteSetFromSerialized) {
-                _floorPath = new Vector3[routeData.floorPoints.Count()];
                 _floorPath = routeData.floorPoints.ToArray();
             } else {
                 _floorPath = new Vector3[iTween.getPathPoints(routeData.LineRendererPath).Length];
@@ -294,7 +292,7 @@ namespace RouteCreator {
                 });
                 return selectedEntity.Value.Item2 == AssetType.logsimVehicle;
             }
-            catch (Exception e) {
+            catch (Exception) {
                 return false;
             }
         }
@@ -433,7 +431,7 @@ namespace RouteCreator {
                 !routeData.nodes[CurrentNode].ForceVehicleSpeed) {
                 if (brakingTest && iTween.nearlyEqualFloats(
                         (Vector3.Dot(lastFrameSpeed, _character.transform.forward)) /
-                        (lastFrameSpeed.magnitude * 1), -1, 0.01f)) {
+                        lastFrameSpeed.magnitude, -1, 0.01f)) {
                     Stop();
                 }
                 else {

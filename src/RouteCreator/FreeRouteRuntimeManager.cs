@@ -183,7 +183,6 @@ namespace RouteCreator {
         }
 
         public void ResetRoute(string routeName) {
-            int curNode = _freeRoutes[routeName].CurrentNode;
             _freeRoutes[routeName].ResetRoute();
             _hasCollided = false;
         }
@@ -478,7 +477,6 @@ namespace RouteCreator {
 
             Vector3 pUp = targetType == TargetType.uv ? _userVehicleTransform.up : _freeRoutes[routeIndex]._character.transform.up;
             Vector3 pForw = targetType == TargetType.uv ? _userVehicleTransform.forward : _freeRoutes[routeIndex]._character.transform.forward;
-            Vector3 center = targetType == TargetType.uv ? _vMainSkinnedMesh.bounds.center : _vMainSkinnedMesh.bounds.center;
 
             Vector3 horVectProj = horVector - (Vector3.Dot(horVector, pUp) * pUp);
             angle = Vector3.Angle(pForw, horVectProj);
@@ -531,9 +529,8 @@ namespace RouteCreator {
             //draw center point
             for (int i = 0; i < _freeRoutes.Count; i++) {
                 Vector3 frEntityBoundCenter = _freeRoutes[i]._character.isVehicle ? _freeRoutes[i]._character.graphicsDescriptor.ChasisRenderer.bounds.center : _freeRoutes[i]._character.transform.position;
-                Vector3 frEntityMiddleOfChassis = frEntityBoundCenter;
                 Vector3 frEntityAroundMiddle = _freeRoutes[i]._character.isVehicle ? _frcharacterPerimeterLocalPoints[i][10] : _freeRoutes[i]._character.transform.position;
-                Vector3 frEntityAroundMiddlePoint = new Vector3(frEntityMiddleOfChassis.x, _averageVehicleHeight, frEntityMiddleOfChassis.z) + _freeRoutes[i]._character.transform.forward * frEntityAroundMiddle.z + _freeRoutes[i]._character.transform.forward * frEntityAroundMiddle.x;
+                Vector3 frEntityAroundMiddlePoint = new Vector3(frEntityBoundCenter.x, _averageVehicleHeight, frEntityBoundCenter.z) + _freeRoutes[i]._character.transform.forward * frEntityAroundMiddle.z + _freeRoutes[i]._character.transform.forward * frEntityAroundMiddle.x;
                 Vector3 finalFrEntityPoint = _freeRoutes[i]._character.isVehicle ? frEntityAroundMiddlePoint : _freeRoutes[i]._character.transform.position;
                 Gizmos.color = Color.blue;
                 Gizmos.DrawSphere(finalFrEntityPoint, 0.1f);
