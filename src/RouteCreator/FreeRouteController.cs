@@ -94,11 +94,11 @@ namespace RouteCreator {
 
             //Activate all trafic coliders in the scena
             Collider[] allTerrains = Resources.FindObjectsOfTypeAll(typeof(TerrainCollider)) as Collider[];
-            var inactiveTerrainColiders = new List<Collider>();
+            var inactiveTerrainColliders = new List<Collider>();
             foreach (TerrainCollider terrain in allTerrains) {
                 if (terrain.enabled == false) {
                     terrain.enabled = true;
-                    inactiveTerrainColiders.Add(terrain);
+                    inactiveTerrainColliders.Add(terrain);
                 }
             }
             
@@ -138,7 +138,7 @@ namespace RouteCreator {
             
 
            // disable Inactive Colliders
-            inactiveTerrainColiders.ForEach(col => col.enabled = false);
+            inactiveTerrainColliders.ForEach(col => col.enabled = false);
         }
 
         public void SetCharacterInitPosAndRot() {
